@@ -24,7 +24,7 @@ namespace BlogDemo
 			var invoiceLineItems = invoiceLineItemsObj as EntityCollection;
 
 			//Updating the Invoice in Line Items
-			var invoiceLineItem = service.RetrieveMultiple(new QueryExpression("new_invoicelineitem")
+			var lineItemsToLink = service.RetrieveMultiple(new QueryExpression("new_invoicelineitem")
 			{
 				Criteria = new FilterExpression()
 				{
@@ -35,7 +35,7 @@ namespace BlogDemo
 				}
 			}).Entities;
 
-			invoiceLineItem.Select(x =>
+			lineItemsToLink.Select(x =>
 			{
 				var invoiceLine = new Entity("new_invoicelineitem", x.Id);
 				invoiceLine.Attributes["new_invoiceid"] = invoice;
